@@ -34,11 +34,11 @@ public class Dialog_EditStorageTemplate : Window
         // Scratch is filled from the template, or from the kind's default when the template is
         // null.
         kind.LoadDefault(Scratch, template);
-        // With no template, forbid kinds start at Forbid and others at Ask.
+        // With no template, forbid kinds start at Refuse and others at Game.
         Unlisted = template?.unlisted
-            ?? (kind.IsForbid ? UnlistedRule.Forbid : UnlistedRule.Ask);
+            ?? (kind.IsForbid ? UnlistedRule.Refuse : UnlistedRule.Game);
         // A forbid template does not ask about unlisted things.
-        if (kind.IsForbid && Unlisted == UnlistedRule.Ask) Unlisted = UnlistedRule.Allow;
+        if (kind.IsForbid && Unlisted == UnlistedRule.Game) Unlisted = UnlistedRule.Allow;
         doCloseX = true;
         forcePause = true;
         absorbInputAroundWindow = true;
@@ -121,8 +121,8 @@ public class Dialog_EditStorageTemplate : Window
         var options = new List<FloatMenuOption>();
         foreach (UnlistedRule u in Enum.GetValues(typeof(UnlistedRule)))
         {
-            // Keeps the Ask rule out of forbid templates, as the constructor does.
-            if (Kind.IsForbid && u == UnlistedRule.Ask) continue;
+            // Keeps the Game rule out of forbid templates, as the constructor does.
+            if (Kind.IsForbid && u == UnlistedRule.Game) continue;
             var rule = u;
             options.Add(new FloatMenuOption(rule.Label().CapitalizeFirst(),
                 () => Unlisted = rule));
