@@ -24,7 +24,7 @@ public class Designator_ZoneAddShed : Designator_ZoneAddStockpile
 public abstract class GameTest : IDisposable
 {
     // Two of the listed overlapping mods are loaded in every test run.
-    public static readonly string[] LoadedOverlaps = { OverlapWarnings.AllowEverything, OverlapWarnings.DefaultIngredientRadius };
+    public static readonly string[] LoadedOverlaps = { OverlapWarnings.DefaultIngredientRadius, OverlapWarnings.AllowEverything };
 
     static ModContentPack content;
     protected readonly string ConfigFolder;
