@@ -37,8 +37,12 @@ namespace Verse
 
         public bool Matches(string label) => !Active || (label ?? "").IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0;
 
-        // A def hidden in the current game never matches a search.
-        public bool Matches(ThingDef td) => !Find.HiddenItemsManager.Hidden(td) && Matches(td.label);
+        // A search never turns up a def the current game hides, so asking needs a running game.
+        public bool Matches(ThingDef td)
+        {
+            var hidden = Find.HiddenItemsManager;
+            return Matches(td.label) && !(Active && hidden.Hidden(td));
+        }
     }
 
     public static class ThingFilterUI
@@ -139,9 +143,8 @@ namespace Verse
 
         private void Checkbox(string label, ref bool on)
         {
-            bool was = on;
+            if (StandInScreen.Clicked(label.Trim())) on = !on;
             StandInScreen.Record((on ? "[x] " : "[ ] ") + label);
-            if (StandInScreen.Clicked(label.Trim())) on = !was;
         }
 
         // A def shows when the parent filter allows it, the game does not hide it and it matches the search.
