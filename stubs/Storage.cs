@@ -254,9 +254,22 @@ namespace RimWorld
             }
         }
 
-        // Hoppers only feed what is put in them, so their priority is not shown.
+        // Hoppers only feed what is put in them, so their priority is not shown, nor for their blueprints, frames and groups.
         protected virtual bool IsPrioritySettingVisible
-            => !(SelStoreSettingsParent is Building_Storage b && b.def.building.isHopper);
+        {
+            get
+            {
+                var def = SelStoreSettingsParent switch
+                {
+                    Blueprint_Build b => b.BuildDef,
+                    Frame f => f.BuildDef,
+                    Thing t => t.def,
+                    StorageGroup g => (g.members.FirstOrDefault() as Thing)?.def,
+                    _ => null,
+                };
+                return def?.building == null || !def.building.isHopper;
+            }
+        }
 
         protected override void FillTab()
         {

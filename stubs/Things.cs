@@ -348,12 +348,13 @@ namespace RimWorld
 
         protected abstract Zone MakeNewZone();
 
-        // Makes a new zone over the cells, as a drag of the zone designator does.
+        // Makes a new zone over the cells, as a drag of the zone designator does, and selects it.
         public override void DesignateMultiCell(IEnumerable<IntVec3> cells)
         {
             var zone = MakeNewZone();
             zone.cells.AddRange(cells);
             Find.CurrentMap.zoneManager.RegisterZone(zone);
+            Find.Selector.Select(zone);
         }
 
         public override void DesignateSingleCell(IntVec3 c) => DesignateMultiCell(new[] { c });
