@@ -186,8 +186,6 @@ namespace Verse
     {
         private static readonly List<ModMetaData> activeMods = new List<ModMetaData>();
 
-        public static IEnumerable<ModMetaData> AllActiveMods => activeMods;
-
         public static void SetActive(IEnumerable<ModMetaData> mods)
         {
             activeMods.Clear();
@@ -201,9 +199,7 @@ namespace Verse
     public static class ModsConfig
     {
         public static bool IsActive(string id) => ModLister.GetActiveModWithIdentifier(id) != null;
-        public static bool RoyaltyActive => IsActive("Ludeon.RimWorld.Royalty");
         public static bool IdeologyActive => IsActive("Ludeon.RimWorld.Ideology");
-        public static bool BiotechActive => IsActive("Ludeon.RimWorld.Biotech");
     }
 
     public class ModContentPack
@@ -216,7 +212,6 @@ namespace Verse
 
         public string FolderName => Path.GetFileName(RootDir.TrimEnd('/', '\\'));
         public bool IsOfficialMod => official;
-        public bool IsCoreMod => PackageId == "ludeon.rimworld";
     }
 
     public static partial class LoadedModManager

@@ -25,8 +25,6 @@ namespace Verse
         static readonly Dictionary<string, T> byName = new Dictionary<string, T>();
 
         public static List<T> AllDefsListForReading => defs;
-        public static IEnumerable<T> AllDefs => defs;
-        public static int DefCount => defs.Count;
 
         public static void Add(T def)
         {
@@ -64,11 +62,6 @@ namespace Verse
 
         public IEnumerable<ThingDef> DescendantThingDefs
             => childThingDefs.Concat(childCategories.SelectMany(c => c.DescendantThingDefs)).Distinct();
-
-        public IEnumerable<ThingCategoryDef> Parents
-        {
-            get { for (var p = parent; p != null; p = p.parent) yield return p; }
-        }
     }
 
     public class SpecialThingFilterDef : Def
@@ -95,7 +88,6 @@ namespace Verse
         public ThingDef corpseDef;
 
         public bool Animal => !humanlike;
-        public bool Humanlike => humanlike;
     }
 
     public class ThingDef : Def
@@ -108,16 +100,12 @@ namespace Verse
         public bool useHitPoints = true;
         public int maxHitPoints = 100;
         public bool hasQuality;
-        public bool isApparel;
-        public bool isWeapon;
         public bool ingestible;
         public bool Minifiable;
         public ThingDef blueprintDef;
         public ThingDef frameDef;
         public ThingDef entityDefToBuild;
 
-        public bool IsApparel => isApparel;
-        public bool IsWeapon => isWeapon;
         public bool IsIngestible => ingestible;
 
         public bool EverStorable(bool willMinifyIfPossible)
@@ -200,7 +188,6 @@ namespace RimWorld
         public static ThingDef Human;
         public static ThingDef Muffalo;
         public static ThingDef Corpse_Human;
-        public static ThingDef Corpse_Muffalo;
         public static ThingDef Shelf;
         public static ThingDef ShelfSmall;
         public static ThingDef Hopper;
@@ -227,11 +214,5 @@ namespace RimWorld
         public static MessageTypeDef NeutralEvent;
         public static MessageTypeDef RejectInput;
         public static MessageTypeDef TaskCompletion;
-    }
-
-    [DefOf]
-    public static class DesignationCategoryDefOf
-    {
-        public static DesignationCategoryDef Zone;
     }
 }

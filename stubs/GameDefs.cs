@@ -29,14 +29,14 @@ namespace Verse
             Item("Cloth", "cloth", manufactured);
             Item("ComponentIndustrial", "component", manufactured);
             var revolver = Item("Gun_Revolver", "revolver", weapons);
-            revolver.hasQuality = revolver.isWeapon = true;
+            revolver.hasQuality = true;
             var knife = Item("MeleeWeapon_Knife", "knife", weapons);
-            knife.hasQuality = knife.isWeapon = true;
+            knife.hasQuality = true;
             var parka = Item("Apparel_Parka", "parka", apparel);
-            parka.hasQuality = parka.isApparel = true;
+            parka.hasQuality = true;
             parka.thingClass = typeof(Apparel);
             var pants = Item("Apparel_Pants", "pants", apparel);
-            pants.hasQuality = pants.isApparel = true;
+            pants.hasQuality = true;
             pants.thingClass = typeof(Apparel);
 
             Race("Human", "human", true, humanCorpses);

@@ -53,7 +53,8 @@ namespace Verse
             LanguageDatabase.LoadKeyedFolder(Path.Combine(modFolder, "Languages", "English", "Keyed"));
             StandInDefs.AddAll();
             addDefs?.Invoke();
-            foreach (var def in DefDatabase<ThingDef>.AllDefsListForReading) def.modContentPack ??= new ModContentPack { RootDir = "Core", PackageId = CorePackageId, Name = "Core", official = true };
+            var core = new ModContentPack { RootDir = "Core", PackageId = CorePackageId, Name = "Core", official = true };
+            foreach (var def in DefDatabase<ThingDef>.AllDefsListForReading) def.modContentPack ??= core;
             DefOfHelper.BindDefsOfAll();
 
             foreach (var type in ModTypes(content).Where(t => t.IsDefined(typeof(StaticConstructorOnStartup), false)))

@@ -30,8 +30,6 @@ namespace Verse
             return true;
         }
 
-        public static bool AnyPending => pending.Count > 0 || typed.Count > 0;
-
         public static void ClearClicks()
         {
             pending.Clear();

@@ -29,10 +29,6 @@ namespace Verse
             set => allowedQualities = value;
         }
 
-        public IEnumerable<ThingDef> AllowedThingDefs => allowedDefs;
-
-        public int AllowedDefCount => allowedDefs.Count;
-
         public bool Allows(ThingDef def) => def != null && allowedDefs.Contains(def);
 
         public bool Allows(SpecialThingFilterDef sf) => !disallowedSpecialFilters.Contains(sf);

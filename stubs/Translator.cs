@@ -60,7 +60,6 @@ namespace Verse
             ["StoragePriorityCritical"] = "critical",
             ["Priority"] = "Priority",
             ["HitPoints"] = "Hit points",
-            ["Quality"] = "Quality",
         };
 
         public static void LoadKeyedFolder(string folder)

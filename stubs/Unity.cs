@@ -13,8 +13,6 @@ namespace UnityEngine
             this.height = height;
         }
 
-        public float xMin => x;
-        public float yMin => y;
         public float xMax => x + width;
         public float yMax => y + height;
 
@@ -46,9 +44,6 @@ namespace UnityEngine
 
         public static Color white => new Color(1f, 1f, 1f);
         public static Color gray => new Color(0.5f, 0.5f, 0.5f);
-        public static Color red => new Color(1f, 0f, 0f);
-        public static Color yellow => new Color(1f, 0.92f, 0.016f);
-        public static Color green => new Color(0f, 1f, 0f);
         public static Color clear => new Color(0f, 0f, 0f, 0f);
     }
 

@@ -18,7 +18,6 @@ namespace Verse
         public bool forcePause;
         public bool absorbInputAroundWindow;
         public bool closeOnAccept = true;
-        public bool closeOnCancel = true;
 
         internal WindowStack stack;
 
@@ -40,7 +39,6 @@ namespace Verse
     {
         readonly List<Window> windows = new List<Window>();
 
-        public IReadOnlyList<Window> Windows => windows;
         public int Count => windows.Count;
 
         public void Add(Window window)
