@@ -264,9 +264,9 @@ namespace IxviVel
         public static StorageSettings BaseSettings()
         {
             var s = new StorageSettings();
-            // Starts from nothing allowed, with full hit point and quality ranges, so only what
-            // the template lists passes.
-            s.filter.SetAllowAll(ParentFilter, false);
+            // Starts from no item allowed (special filters stay allowed), with full hit point and
+            // quality ranges, so only what the template lists passes.
+            s.filter.SetDisallowAll(null, DefDatabase<SpecialThingFilterDef>.AllDefsListForReading);
             s.filter.AllowedHitPointsPercents = FloatRange.ZeroToOne;
             s.filter.AllowedQualityLevels = QualityRange.All;
             s.Priority = StoragePriority.Normal;

@@ -277,7 +277,7 @@ namespace IxviVel
 
             // Only names that resolve in this install are counted.
             int on = t.allowed.Count(n => DefDatabase<ThingDef>.GetNamedSilentFail(n) != null);
-            int blocked = on + t.refused.Count(n => DefDatabase<ThingDef>.GetNamedSilentFail(n) != null);
+            int blocked = t.refused.Count(n => DefDatabase<ThingDef>.GetNamedSilentFail(n) != null);
             string body = "IxviVel_PageRowSummary".Translate(KindLabel(entry), t.Priority.Label().CapitalizeFirst(), FormatCount(on), FormatCount(blocked)).Resolve();
 
             switch (t.unlisted)

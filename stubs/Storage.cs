@@ -74,11 +74,13 @@ namespace Verse
                     allowedDefs.Add(def);
         }
 
-        public void SetDisallowAll()
+        // Disallows every def and special filter but the excepted ones, which keep their state.
+        public void SetDisallowAll(IEnumerable<ThingDef> exceptedDefs = null, IEnumerable<SpecialThingFilterDef> exceptedFilters = null)
         {
-            allowedDefs.Clear();
-            disallowedSpecialFilters.Clear();
-            disallowedSpecialFilters.AddRange(DefDatabase<SpecialThingFilterDef>.AllDefsListForReading);
+            allowedDefs.RemoveWhere(d => exceptedDefs == null || !exceptedDefs.Contains(d));
+            foreach (var sf in DefDatabase<SpecialThingFilterDef>.AllDefsListForReading)
+                if ((exceptedFilters == null || !exceptedFilters.Contains(sf)) && !disallowedSpecialFilters.Contains(sf))
+                    disallowedSpecialFilters.Add(sf);
         }
 
         public void CopyAllowancesFrom(ThingFilter other)

@@ -73,6 +73,25 @@ public class ForbidTests : GameTest
     }
 
     [Fact]
+    public void RuleListingOnlyAGunLeavesOtherGearForbidden()
+    {
+        Play();
+        var t = new StorageTemplate(ForbidRules.Enemies.Key);
+        t.allowed.Add(ThingDefOf.Gun_Revolver.defName);
+        DefaultsLibrary.Set(t);
+        ForbidRules.Enemies.SetTicked(true);
+        var gun = Make<ThingWithComps>(ThingDefOf.Gun_Revolver);
+        var knife = Make<ThingWithComps>(ThingDefOf.MeleeWeapon_Knife);
+        var enemy = Spawn(Raiders, Out, gun);
+        enemy.inventory.innerContainer.TryAdd(knife);
+
+        enemy.Kill(null);
+
+        Assert.False(gun.IsForbidden());
+        Assert.True(knife.IsForbidden());
+    }
+
+    [Fact]
     public void WithAThreatDropsWaitForTheMapTickAndThePlayersChangeTakesOneOff()
     {
         Play();
