@@ -79,8 +79,8 @@ namespace Verse
         {
             allowedDefs.RemoveWhere(d => exceptedDefs == null || !exceptedDefs.Contains(d));
             foreach (var sf in DefDatabase<SpecialThingFilterDef>.AllDefsListForReading)
-                if ((exceptedFilters == null || !exceptedFilters.Contains(sf)) && !disallowedSpecialFilters.Contains(sf))
-                    disallowedSpecialFilters.Add(sf);
+                if (exceptedFilters == null || !exceptedFilters.Contains(sf))
+                    SetAllow(sf, false);
         }
 
         public void CopyAllowancesFrom(ThingFilter other)
