@@ -102,9 +102,9 @@ public static class DefaultsFile
 
         var notices = new List<string>();
 
-        if (content.Version > 1)
+        if (content.Version > DefaultsLibrary.FormatVersion)
             notices.Add("The defaults file " + path + " was made by a newer version of IxviVel (format "
-                        + content.Version + ", this version reads format " + 1
+                        + content.Version + ", this version reads format " + DefaultsLibrary.FormatVersion
                         + "). Your defaults are loaded, but this version does not change the file: defaults you save or forget "
                         + "now work until you quit.");
 
@@ -378,7 +378,7 @@ public static class DefaultsFile
             {
                 Scribe.saver.InitSaving(TempPath, RootNode);
 
-                var version = 1;
+                var version = DefaultsLibrary.FormatVersion;
                 Scribe_Values.Look(ref version, VersionNode, 0, forceSave: true);
                 SaveEntries(entries);
 

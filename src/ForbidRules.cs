@@ -159,8 +159,8 @@ namespace IxviVel
 
     public static class ForbidRules
     {
-        public static readonly ForbidRule Colony = new ForbidRule(ForbidGroup.Colony, "forbid:colony");
-        public static readonly ForbidRule Enemies = new ForbidRule(ForbidGroup.Enemies, "forbid:enemies");
+        public static readonly ForbidRule Colony = new ForbidRule(ForbidGroup.Colony, DefaultsKeys.ForbidColony);
+        public static readonly ForbidRule Enemies = new ForbidRule(ForbidGroup.Enemies, DefaultsKeys.ForbidEnemies);
         public static readonly ForbidRule[] All = new ForbidRule[] { Colony, Enemies };
 
         static ThingFilter parentFilter;

@@ -33,7 +33,7 @@ public sealed class LoadResult
     public bool BothFailed;
 
     // The file read was written by a newer version.
-    public bool FromNewerVersion => FormatVersion > 1;
+    public bool FromNewerVersion => FormatVersion > DefaultsLibrary.FormatVersion;
 
     public int FormatVersion;
 

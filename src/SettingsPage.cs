@@ -297,7 +297,7 @@ namespace IxviVel
                 return null;
 
             // The catch-all bill entry reads as the bills section.
-            if (entry.key == "bill:*")
+            if (entry.key == DefaultsKeys.EveryBill)
                 return "IxviVel_PageSectionBills".Translate();
 
             ForbidRule forbidRule = ForbidRules.ForKey(entry.key);
@@ -450,15 +450,15 @@ namespace IxviVel
         {
             // Stockpile first, Dumping second, then others by ordinal key, which stays the same
             // across cultures.
-            return DefaultsLibrary.WithPrefix("stockpile:")
-                .OrderBy(e => e.key == "stockpile:Stockpile" ? 0 : e.key == "stockpile:Dumping" ? 1 : 2)
+            return DefaultsLibrary.WithPrefix(DefaultsKeys.StockpilePrefix)
+                .OrderBy(e => e.key == DefaultsKeys.Stockpile ? 0 : e.key == DefaultsKeys.Dumping ? 1 : 2)
                 .ThenBy(e => e.key, StringComparer.Ordinal)
                 .ToList();
         }
 
         public static List<DefaultsEntry> StorageBuildingEntries()
         {
-            return DefaultsLibrary.WithPrefix("storage:")
+            return DefaultsLibrary.WithPrefix(DefaultsKeys.StoragePrefix)
                 .OrderBy(e => KindLabel(e), StringComparer.OrdinalIgnoreCase)
                 .ThenBy(e => e.key, StringComparer.Ordinal)
                 .ToList();

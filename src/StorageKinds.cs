@@ -157,10 +157,10 @@ public static class StorageKinds
     // The vanilla stockpile and the dumping stockpile (a preset on the same
     // designator); the zone designators other mods add come after them.
     public static readonly StockpileType VanillaStockpile =
-        new StockpileType("stockpile:Stockpile", StorageSettingsPreset.DefaultStockpile, null, null);
+        new StockpileType(DefaultsKeys.Stockpile, StorageSettingsPreset.DefaultStockpile, null, null);
 
     public static readonly StockpileType VanillaDumping =
-        new StockpileType("stockpile:Dumping", StorageSettingsPreset.DumpingStockpile, null, null);
+        new StockpileType(DefaultsKeys.Dumping, StorageSettingsPreset.DumpingStockpile, null, null);
 
     // Accessor for a zone designator's preset field, built once.
     public static readonly AccessTools.FieldRef<Designator_ZoneAddStockpile, StorageSettingsPreset> PresetRef =
