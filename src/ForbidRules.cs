@@ -64,7 +64,7 @@ namespace IxviVel
         public bool Active { get { return ForbidRules.On && Ticked && HasFilter; } }
         public bool StripActive { get { return ForbidRules.On && StripTicked && HasFilter; } }
 
-        public string Label { get { return (string)Translator.Translate(Group == ForbidGroup.Colony ? "IxviVel_ForbidColonyRule" : "IxviVel_ForbidEnemyRule"); } }
+        public string Label { get { return (Group == ForbidGroup.Colony ? "IxviVel_ForbidColonyRule" : "IxviVel_ForbidEnemyRule").Translate(); } }
 
         /// <summary>
         /// Cached per template instance; a replaced template rebuilds the filter, and a missing one
@@ -199,7 +199,7 @@ namespace IxviVel
             if (p == null || player == null)
                 return ForbidGroup.None;
             // Quest lodgers of the player faction are not counted as colony.
-            if (ReferenceEquals(((Thing)p).Faction, player) && !p.IsQuestLodger())
+            if (ReferenceEquals(p.Faction, player) && !p.IsQuestLodger())
                 return ForbidGroup.Colony;
             if (p.IsPrisonerOfColony)
                 return ForbidGroup.Colony;
@@ -211,12 +211,12 @@ namespace IxviVel
         public static ForbidGroup GroupOfDead(Pawn p)
         {
             Faction player = Faction.OfPlayerSilentFail;
-            if (p == null || player == null || ((Thing)p).Faction == null)
+            if (p == null || player == null || p.Faction == null)
                 return ForbidGroup.None;
-            if (ReferenceEquals(((Thing)p).Faction, player))
+            if (ReferenceEquals(p.Faction, player))
                 return p.IsQuestLodger() ? ForbidGroup.None : ForbidGroup.Colony;
             // A dead pawn with no faction, or a non-hostile one, falls in no group.
-            return !((Thing)p).Faction.HostileTo(player) ? ForbidGroup.None : ForbidGroup.Enemies;
+            return !p.Faction.HostileTo(player) ? ForbidGroup.None : ForbidGroup.Enemies;
         }
 
         // An animal wins over the rule group either way.
@@ -290,9 +290,9 @@ namespace IxviVel
             var parts = new List<string>();
             // For example 120 of 300 storable defs allowed gives the "some" text with 120 and 300.
             if (allowed == defs.Count)
-                parts.Add((string)Translator.Translate("IxviVel_ForbidSummaryAll"));
+                parts.Add("IxviVel_ForbidSummaryAll".Translate());
             else if (allowed == 0)
-                parts.Add((string)Translator.Translate("IxviVel_ForbidSummaryNone"));
+                parts.Add("IxviVel_ForbidSummaryNone".Translate());
             else
                 parts.Add("IxviVel_ForbidSummarySome".Translate(allowed.ToString("N0", CultureInfo.InvariantCulture), defs.Count.ToString("N0", CultureInfo.InvariantCulture)));
             if (t.hitPoints != FloatRange.ZeroToOne)

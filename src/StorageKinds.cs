@@ -259,8 +259,8 @@ public static class StorageKinds
     public static StorageSettings GameDefaultFor(StockpileType type)
     {
         var settings = new StorageSettings();
-        // A null type casts preset zero instead of throwing.
-        settings.SetFromPreset((StorageSettingsPreset)(type?.Preset ?? 0));
+        // A null type takes preset zero instead of throwing.
+        settings.SetFromPreset(type?.Preset ?? 0);
         settings.Priority = StoragePriority.Normal;
         return settings;
     }
