@@ -56,7 +56,7 @@ public static class DefaultsKeys
     // Part after the first colon; a key without a colon is returned as it is.
     public static string NameOf(string key)
     {
-        int dash = key?.IndexOf(':') ?? -1;
-        return dash < 0 ? key : key.Substring(dash + 1);
+        int colon = key?.IndexOf(':') ?? -1;
+        return colon < 0 ? key : key.Substring(colon + 1);
     }
 }

@@ -328,10 +328,10 @@ namespace IxviVel
         /// </summary>
         public static bool IsForbiddenFlag(Thing t)
         {
-            var cf = t as ThingWithComps;
-            if (cf != null)
+            var withComps = t as ThingWithComps;
+            if (withComps != null)
             {
-                var comp = cf.GetComp<CompForbiddable>();
+                var comp = withComps.GetComp<CompForbiddable>();
                 if (comp != null)
                     return comp.Forbidden;
             }
