@@ -131,15 +131,15 @@ public static class ForbidRulesSection
 
         // Leaves room for the two 90-wide buttons, their gaps and the margins: with a 600-wide
         // column the text gets 402.
-        float textWidth = l.ColumnWidth - 180f - 18f;
+        float textWidth = l.ColumnWidth - ButtonWidth * 2f - 18f;
         // At least 36 high so the 28-high buttons fit; longer summaries grow the row by their
         // wrapped height plus 8 of padding.
-        float height = Mathf.Max(36f, Text.CalcHeight(text, textWidth) + 8f);
+        float height = Mathf.Max(ButtonHeight + RowPad * 2f, Text.CalcHeight(text, textWidth) + RowPad * 2f);
         Rect row = l.GetRect(height);
         Widgets.DrawHighlightIfMouseover(row);
         using (new TextBlock(color))
         {
-            Widgets.Label(new Rect(row.x + 6f, row.y + 4f, textWidth, height - 8f), text);
+            Widgets.Label(new Rect(row.x + 6f, row.y + RowPad, textWidth, height - RowPad * 2f), text);
         }
 
         // Centres the buttons vertically: in a 36-high row they start 4 below its top.
