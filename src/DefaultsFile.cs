@@ -152,8 +152,7 @@ public static class DefaultsFile
         }
         catch (Exception ex)
         {
-            var oneLine = OneLine(ex.Message);
-            return what + " could not be read" + reason + ", and renaming it failed (" + oneLine + "): " + path + ".";
+            return what + " could not be read" + reason + ", and renaming it failed (" + OneLine(ex.Message) + "): " + path + ".";
         }
     }
 
@@ -485,8 +484,7 @@ public static class DefaultsFile
     // Null if it matches, otherwise the difference.
     private static string CompareReadBack(IReadOnlyList<DefaultsEntry> entries, IReadOnlyList<UnknownEntry> unknown)
     {
-        string why;
-        var content = Read(TempPath, out why);
+        var content = Read(TempPath, out var why);
         if (content == null) return "it could not be read: " + why;
 
         if (content.Unknown.Count != unknown.Count)
